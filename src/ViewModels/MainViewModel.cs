@@ -28,6 +28,7 @@ using pdfconverter.Services;
 using pdfconverter.Utils;
 using pdfconverter.Utils.Image;
 using pdfconverter.Views;
+using pdfconverter.Windows;
 using ConfigManager = CommonLib.Common.ConfigManager;
 using GAManager = CommonLib.Common.GAManager;
 using ModernMessageBox = CommonLib.Common.ModernMessageBox;

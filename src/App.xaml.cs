@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace pdfconverter
+{
+    public partial class App : Application
+    {
+    }
+}
