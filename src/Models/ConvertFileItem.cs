@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using PdfSharp.Pdf.IO;
 
 namespace pdfconverter.Models
 {
@@ -107,7 +108,26 @@ namespace pdfconverter.Models
         /// </summary>
         public void parseFile(string password)
         {
-            throw new NotImplementedException();
+            ConvertStatus = FileCovertStatus.ConvertLoading;
+            try
+            {
+                using (var document = PdfReader.Open(convertFile, password, PdfDocumentOpenMode.ReadOnly))
+                {
+                    PageCount = document.PageCount;
+                }
+            }
+            catch (Exception)
+            {
+                ConvertStatus = FileCovertStatus.ConvertLoadedFailed;
+                FileSelected = false;
+                return;
+            }
+
+            PassWord = password;
+            PageFrom = 1;
+            PageTo = PageCount;
+            ConvertStatus = FileCovertStatus.ConvertLoaded;
+            FileSelected = true;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
