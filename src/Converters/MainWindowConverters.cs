@@ -82,27 +82,4 @@ namespace pdfconverter.Converters
             throw new NotSupportedException();
         }
     }
-
-    /// <summary>
-    ///     Gives the OutputFormat choices of a ConvertType, or null where it has none.
-    /// </summary>
-    public class OutputFormatsConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value switch
-            {
-                ConvertType.PDFToWord => new[] { "docx", "doc" },
-                ConvertType.PDFToExcel => new[] { "xlsx", "xls" },
-                ConvertType.PDFToPPT => new[] { "pptx", "ppt" },
-                ConvertType.PDFToImage => new[] { "png", "jpeg" },
-                _ => null
-            };
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
-        }
-    }
 }
