@@ -1,7 +1,7 @@
-using System;
 using System.ComponentModel;
 using System.Drawing;
 using PDFKit.GenerateImagePdf;
+using pdfconverter.Utils.Image;
 
 namespace pdfconverter.Models
 {
@@ -10,6 +10,7 @@ namespace pdfconverter.Models
         private string _indexString;
         private int _rotate;
         private bool _isNeedEnabled = true;
+        private Bitmap _thumbnail;
 
         public ToimagePage(Bitmap bitmap, string filePath, string extension, string fileName)
         {
@@ -56,9 +57,24 @@ namespace pdfconverter.Models
             }
         }
 
+        /// <summary>The small copy of the image that the list shows.</summary>
+        public Bitmap Thumbnail
+        {
+            get => _thumbnail;
+            private set
+            {
+                _thumbnail = value;
+                OnPropertyChanged(nameof(Thumbnail));
+            }
+        }
+
+        /// <summary>
+        /// Makes <see cref="Thumbnail"/> from <paramref name="bitmap"/>. The list's template places it
+        /// on its paper from the view model's current settings, so <paramref name="settings"/> is not kept.
+        /// </summary>
         public void UpdateThumbnail(Bitmap bitmap, ImagePdfGenerateSettings settings)
         {
-            throw new NotImplementedException();
+            Thumbnail = ThumbnailHelper.CreateThumbnail(bitmap, 240);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

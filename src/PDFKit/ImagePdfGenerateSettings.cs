@@ -1,7 +1,10 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 
 namespace PDFKit.GenerateImagePdf
 {
@@ -87,7 +90,62 @@ namespace PDFKit.GenerateImagePdf
 
     public class ImagePdfGenerator
     {
-        /// <summary>Writes a PDF of one page an item to <paramref name="stream"/>.</summary>
-        public Task GeneratePdfStreamAsync(Stream stream, ImagePdfGenerateItem[] items) => throw new NotImplementedException();
+        /// <summary>
+        /// Writes a PDF of one page an item to <paramref name="stream"/>, which stays open, and
+        /// disposes each item's source.
+        /// </summary>
+        public Task GeneratePdfStreamAsync(Stream stream, ImagePdfGenerateItem[] items) => Task.Run(() =>
+        {
+            using (var document = new PdfDocument())
+            {
+                foreach (var item in items)
+                {
+                    using (item.Source)
+                    using (var data = new MemoryStream())
+                    {
+                        var bitmap = item.Source.Bitmap;
+                        var box = PlaceImage(item.Settings, bitmap.Size, out var size);
+                        var page = document.AddPage();
+                        page.Width = XUnit.FromPoint(size.Width);
+                        page.Height = XUnit.FromPoint(size.Height);
+                        bitmap.Save(data, ImageFormat.Png);
+                        data.Position = 0;
+                        using (var image = XImage.FromStream(data))
+                        using (var graphics = XGraphics.FromPdfPage(page))
+                        {
+                            graphics.DrawImage(image, box.X, box.Y, box.Width, box.Height);
+                        }
+                    }
+                }
+
+                document.Save(stream, false);
+            }
+        });
+
+        /// <summary>
+        /// The box, in points from the page's top left, of an image of <paramref name="pixels"/>
+        /// (96 an inch) on its page, and the page's <paramref name="size"/>.
+        /// </summary>
+        public static RectangleF PlaceImage(ImagePdfGenerateSettings settings, Size pixels, out SizeF size)
+        {
+            var margin = (float)settings.PaperMargin.Margin.Points;
+            var image = new SizeF((float)LengthUnit.FromPixel(pixels.Width).Points, (float)LengthUnit.FromPixel(pixels.Height).Points);
+            if (settings.PaperSize is SizeF paper)
+            {
+                size = settings.PaperOrientation == ImagePdfGeneratePaperOrientation.Landscape ? new SizeF(paper.Height, paper.Width) : paper;
+            }
+            else
+            {
+                size = new SizeF(image.Width + 2 * margin, image.Height + 2 * margin);
+            }
+
+            if (settings.ImageStretch == ImagePdfGenerateImageStretch.Uniform)
+            {
+                var scale = Math.Min((size.Width - 2 * margin) / image.Width, (size.Height - 2 * margin) / image.Height);
+                image = new SizeF(image.Width * scale, image.Height * scale);
+            }
+
+            return new RectangleF((size.Width - image.Width) / 2, (size.Height - image.Height) / 2, image.Width, image.Height);
+        }
     }
 }
