@@ -1,28 +1,92 @@
 // Stand-in for Syncfusion.Pdf.Parsing.PdfLoadedDocument (Syncfusion's PDF library is not served
-// here): only the members CompressPDFUtils calls.
+// here): only the members CompressPDFUtils calls, done with PDFsharp.
 using System;
 using System.IO;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 
 namespace Syncfusion.Pdf.Parsing
 {
     public class PdfLoadedDocument
     {
-        public PdfLoadedDocument(string file, string password) => throw new NotImplementedException();
+        private readonly PdfDocument _document;
+        private PdfCompressionLevel _compression;
 
+        /// <summary>Opens the file for changes; a wrong password throws.</summary>
+        public PdfLoadedDocument(string file, string password)
+        {
+            _document = PdfReader.Open(file, password, PdfDocumentOpenMode.Modify);
+            Pages = new PdfLoadedPageCollection(_document);
+        }
+
+        /// <summary>PDFsharp always writes the whole file, so IncrementalUpdate changes nothing.</summary>
         public PdfFileStructure FileStructure { get; } = new PdfFileStructure();
-        public PdfCompressionLevel Compression { get; set; }
+
+        public PdfCompressionLevel Compression
+        {
+            get => _compression;
+            set
+            {
+                _compression = value;
+                _document.Options.FlateEncodeMode = value == PdfCompressionLevel.Best ? PdfFlateEncodeMode.BestCompression
+                    : value == PdfCompressionLevel.BestSpeed ? PdfFlateEncodeMode.BestSpeed
+                    : PdfFlateEncodeMode.Default;
+            }
+        }
+
         public PdfCompressionOptions CompressionOptions { get; set; }
-        public PdfLoadedPageCollection Pages => throw new NotImplementedException();
+        public PdfLoadedPageCollection Pages { get; }
 
         public event EventHandler<ProgressEventArgs> SaveProgress;
 
-        public void Save(Stream stream) => throw new NotImplementedException();
-        public void Close(bool completely) => throw new NotImplementedException();
+        /// <summary>
+        /// Writes the document to <paramref name="stream"/> in steps, reporting progress after each;
+        /// a handler that throws stops the save.
+        /// </summary>
+        public void Save(Stream stream)
+        {
+            if (CompressionOptions?.RemoveMetadata == true)
+            {
+                _document.Internals.Catalog.Elements.Remove("/Metadata");
+                _document.Info.Elements.Clear();
+            }
+
+            if (CompressionOptions?.OptimizePageContents == true)
+            {
+                _document.Options.CompressContentStreams = true;
+                foreach (var page in _document.Pages)
+                {
+                    foreach (PdfContent content in page.Contents)
+                    {
+                        content.Compressed = true;
+                    }
+                }
+            }
+
+            SaveProgress?.Invoke(this, new ProgressEventArgs { Progress = 0 });
+            var buffer = new MemoryStream();
+            _document.Save(buffer, false);
+            var bytes = buffer.ToArray();
+            const int step = 1 << 16;
+            for (int offset = 0; offset < bytes.Length; offset += step)
+            {
+                int count = Math.Min(step, bytes.Length - offset);
+                stream.Write(bytes, offset, count);
+                SaveProgress?.Invoke(this, new ProgressEventArgs { Progress = (float)(offset + count) / bytes.Length });
+            }
+        }
+
+        public void Close(bool completely) => _document.Dispose();
     }
 
     public class PdfLoadedPageCollection
     {
-        public int Count => throw new NotImplementedException();
-        public PdfPageBase this[int index] => throw new NotImplementedException();
+        private readonly PdfDocument _document;
+
+        internal PdfLoadedPageCollection(PdfDocument document) => _document = document;
+
+        public int Count => _document.PageCount;
+        public PdfPageBase this[int index] => new PdfPageBase(_document.Pages[index]);
     }
 }

@@ -1,0 +1,113 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using pdfconverter.Services;
+using pdfconverter.Utils;
+using PdfSharp.Drawing;
+using Xunit;
+using PigDocument = UglyToad.PdfPig.PdfDocument;
+
+namespace pdfconverter.Tests
+{
+    public class CompressTests
+    {
+        [Theory]
+        [InlineData(0, 75, 75)]
+        [InlineData(2, 220, 200)]
+        public async Task ImagesAboveTheModesLimitAreScaledDownToIt(int mode, double jpegPpi, double pngPpi)
+        {
+            using (var files = new TestFiles())
+            {
+                var input = MakePhotoPdf(files);
+                var output = files.PathOf("small.pdf");
+
+                Assert.True(await new PDFConversionService().CompressPDFAsync(input, output, mode, "", false));
+
+                Assert.True(new FileInfo(output).Length < new FileInfo(input).Length);
+                using (var before = PigDocument.Open(input))
+                using (var after = PigDocument.Open(output))
+                {
+                    var old = before.GetPage(1).GetImages().ToList();
+                    var images = after.GetPage(1).GetImages().ToList();
+                    Assert.InRange(images[0].WidthInSamples * 72 / images[0].BoundingBox.Width, jpegPpi - 1, jpegPpi);
+                    Assert.InRange(images[0].HeightInSamples * 72 / images[0].BoundingBox.Height, jpegPpi - 1, jpegPpi);
+                    Assert.InRange(images[1].WidthInSamples * 72 / images[1].BoundingBox.Width, pngPpi - 1, pngPpi);
+                    Assert.Equal(pngPpi == 200, old[1].RawBytes.SequenceEqual(images[1].RawBytes));
+                }
+            }
+        }
+
+        // PDFsharp changes a protected file only when given its owner password (Encrypt's "-owner").
+        [Theory]
+        [InlineData("secret-owner", true)]
+        [InlineData("wrong", false)]
+        public async Task OnlyTheRightPasswordOpensAProtectedFile(string password, bool opens)
+        {
+            using (var files = new TestFiles())
+            {
+                var input = files.Encrypt(MakePhotoPdf(files), "secret");
+                var output = files.PathOf("small.pdf");
+
+                Assert.Equal(opens, await new PDFConversionService().CompressPDFAsync(input, output, 1, password, false));
+
+                Assert.Equal(opens, File.Exists(output));
+            }
+        }
+
+        [Fact]
+        public async Task AnAlreadyCancelledTokenThrowsAndWritesNothing()
+        {
+            using (var files = new TestFiles())
+            {
+                var input = MakePhotoPdf(files);
+                var output = files.PathOf("small.pdf");
+
+                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.ComputePDFSize(input, 0, output, "", null, new CancellationToken(true)));
+
+                Assert.False(File.Exists(output));
+            }
+        }
+
+        /// <summary>A page with a 600 PPI JPEG, then a 200 PPI PNG (stored Flate), each placed 2 x 1.5 inches.</summary>
+        private static string MakePhotoPdf(TestFiles files)
+        {
+            var document = new PdfSharp.Pdf.PdfDocument();
+            using (var graphics = XGraphics.FromPdfPage(document.AddPage()))
+            {
+                graphics.DrawImage(NoisyImage(1200, 900, ImageFormat.Jpeg), 50, 50, 144, 108);
+                graphics.DrawImage(NoisyImage(400, 300, ImageFormat.Png), 250, 50, 144, 108);
+            }
+
+            var path = files.PathOf("photo.pdf");
+            document.Save(path);
+            return path;
+        }
+
+        /// <summary>A left-to-right gradient with noise; width * 3 must be a multiple of 4 (no row padding).</summary>
+        private static XImage NoisyImage(int width, int height, ImageFormat format)
+        {
+            var random = new Random(width);
+            var pixels = new byte[width * height * 3];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                pixels[i] = (byte)(i / 3 % width * 200 / width + random.Next(56));
+            }
+
+            using (var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+            {
+                var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+                bitmap.UnlockBits(data);
+                var stream = new MemoryStream();
+                bitmap.Save(stream, format);
+                stream.Position = 0;
+                return XImage.FromStream(stream);
+            }
+        }
+    }
+}
