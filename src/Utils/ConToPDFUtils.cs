@@ -1,16 +1,67 @@
 using System;
+using System.IO;
 using System.Windows;
+using pdfconverter.Services;
+using pdfconverter.Views;
 
 namespace pdfconverter.Utils
 {
+    /// <summary>The checks made when Word, Excel, PowerPoint, RTF or text files are added.</summary>
     public static class ConToPDFUtils
     {
-        public static bool? CheckAccess(string path) => throw new NotImplementedException();
+        /// <summary>
+        /// False when another program holds the file so that it cannot be read, true when it
+        /// opens, null when that cannot be told (it is missing or access is denied).
+        /// </summary>
+        public static bool? CheckAccess(string path)
+        {
+            try
+            {
+                using (OfficeToPdfConverter.OpenShared(path))
+                    return true;
+            }
+            catch (IOException e) when (!(e is FileNotFoundException) && !(e is DirectoryNotFoundException))
+            {
+                return false;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
 
-        public static bool CheckWordPassword(string path, out string password, Window owner) => throw new NotImplementedException();
+        /// <summary>
+        /// True with an empty password when the file is not encrypted; else asks for the
+        /// password and is false when the user cancels.
+        /// </summary>
+        public static bool CheckWordPassword(string path, out string password, Window owner)
+        {
+            return AskPassword(CompoundFileText.IsEncrypted(path), _ => true, owner, out password);
+        }
 
-        public static bool CheckExcelPassword(string path, out string password, Window owner) => throw new NotImplementedException();
+        /// <summary>As <see cref="CheckWordPassword"/>, asking again while the password does not open the workbook.</summary>
+        public static bool CheckExcelPassword(string path, out string password, Window owner)
+        {
+            return AskPassword(!OfficeToPdfConverter.ExcelPasswordFits(path, null),
+                p => OfficeToPdfConverter.ExcelPasswordFits(path, p), owner, out password);
+        }
 
-        public static bool CheckPPTPassword(string path, out string password, Window owner) => throw new NotImplementedException();
+        public static bool CheckPPTPassword(string path, out string password, Window owner)
+        {
+            return AskPassword(CompoundFileText.IsEncrypted(path), _ => true, owner, out password);
+        }
+
+        private static bool AskPassword(bool encrypted, Func<string, bool> fits, Window owner, out string password)
+        {
+            password = "";
+            if (!encrypted) return true;
+            for (var retry = false;; retry = true)
+            {
+                var window = new PasswordWindow(retry) { Owner = owner };
+                if (window.ShowDialog() != true) return false;
+                password = window.Password;
+                if (fits(password)) return true;
+            }
+        }
     }
 }
