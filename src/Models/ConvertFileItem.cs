@@ -111,7 +111,7 @@ namespace pdfconverter.Models
             ConvertStatus = FileCovertStatus.ConvertLoading;
             try
             {
-                using (var document = PdfReader.Open(convertFile, password, PdfDocumentOpenMode.ReadOnly))
+                using (var document = PdfReader.Open(convertFile, password, PdfDocumentOpenMode.Import))
                 {
                     PageCount = document.PageCount;
                 }
