@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Windows;
+using pdfconverter.Utils;
 using PdfSharp.Pdf.IO;
 
 namespace pdfconverter.Models
@@ -104,14 +106,20 @@ namespace pdfconverter.Models
 
         /// <summary>
         /// Reads the PDF's page count: PageFrom 1, PageTo PageCount and selected when it opens;
-        /// ConvertLoadedFailed and deselected when it does not.
+        /// ConvertLoadedFailed and deselected when it does not. When the PDF needs a password
+        /// that <paramref name="password"/> is not, the user is asked for it.
         /// </summary>
         public void parseFile(string password)
         {
             ConvertStatus = FileCovertStatus.ConvertLoading;
             try
             {
-                using (var document = PdfReader.Open(convertFile, password, PdfDocumentOpenMode.Import))
+                using (var document = PdfReader.Open(convertFile, password, PdfDocumentOpenMode.Import, args =>
+                       {
+                           args.Abort = !ConToPDFUtils.CheckPDFPassword(convertFile, out password,
+                               Application.Current.MainWindow);
+                           args.Password = password;
+                       }))
                 {
                     PageCount = document.PageCount;
                 }

@@ -3,10 +3,11 @@ using System.IO;
 using System.Windows;
 using pdfconverter.Services;
 using pdfconverter.Views;
+using PdfSharp.Pdf.IO;
 
 namespace pdfconverter.Utils
 {
-    /// <summary>The checks made when Word, Excel, PowerPoint, RTF or text files are added.</summary>
+    /// <summary>The checks made when Word, Excel, PowerPoint, RTF, text or protected PDF files are added.</summary>
     public static class ConToPDFUtils
     {
         /// <summary>
@@ -49,6 +50,26 @@ namespace pdfconverter.Utils
         public static bool CheckPPTPassword(string path, out string password, Window owner)
         {
             return AskPassword(CompoundFileText.IsEncrypted(path), _ => true, owner, out password);
+        }
+
+        /// <summary>
+        /// Asks for the password of a PDF that needs one, again while it does not open the PDF;
+        /// false when the user cancels.
+        /// </summary>
+        public static bool CheckPDFPassword(string path, out string password, Window owner)
+        {
+            return AskPassword(true, p =>
+            {
+                try
+                {
+                    using (PdfReader.Open(path, p, PdfDocumentOpenMode.Import))
+                        return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }, owner, out password);
         }
 
         private static bool AskPassword(bool encrypted, Func<string, bool> fits, Window owner, out string password)

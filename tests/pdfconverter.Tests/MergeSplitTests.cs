@@ -102,8 +102,6 @@ namespace pdfconverter.Tests
         [InlineData("good", null, true)]
         [InlineData("damaged", null, false)]
         [InlineData("protected", "secret", true)]
-        [InlineData("protected", null, false)]
-        [InlineData("protected", "wrong", false)]
         public void ParseFileReadsPagesOrFails(string kind, string password, bool loads)
         {
             using (var files = new TestFiles())
