@@ -1,16 +1,19 @@
 // The local conversion of Word, Excel, PowerPoint, RTF and text files into PDF: it takes only
-// the text (.docx and .pptx through DocumentFormat.OpenXml, .xlsx and .xls through
-// ExcelDataReader, .doc and .ppt through the CompoundFileText stand-in) and writes it with
-// PdfTextWriter. Layout, pictures and styles are not kept.
+// the text (.docx and .pptx through DocumentFormat.OpenXml, decrypted by NPOI when encrypted,
+// .xlsx and .xls through ExcelDataReader, .doc and .ppt through the CompoundFileText stand-in)
+// and writes it with PdfTextWriter. Layout, pictures and styles are not kept.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using ExcelDataReader;
+using NPOI.POIFS.Crypt;
+using NPOI.POIFS.FileSystem;
 using OpenMcdf;
 using A = DocumentFormat.OpenXml.Drawing;
 using W = DocumentFormat.OpenXml.Wordprocessing;
@@ -19,7 +22,8 @@ namespace pdfconverter.Services
 {
     /// <summary>
     /// Converts Word, Excel, PowerPoint, RTF and text files into PDF. Each throws when the file
-    /// cannot be read; an encrypted Word or PowerPoint file gives false.
+    /// cannot be read, as an encrypted .doc or .ppt; an encrypted .docx or .pptx that the
+    /// password does not open gives false.
     /// </summary>
     public static class OfficeToPdfConverter
     {
@@ -34,8 +38,9 @@ namespace pdfconverter.Services
 
         public static bool WordToPdf(string inputFile, string outputFile, string password)
         {
-            if (CompoundFileText.IsEncrypted(inputFile)) return false;
-            PdfTextWriter.Write(outputFile, Read(inputFile, root => new[] { CompoundFileText.ReadDoc(root) }, ReadDocx));
+            var text = Read(inputFile, password, root => new[] { CompoundFileText.ReadDoc(root) }, ReadDocx);
+            if (text == null) return false;
+            PdfTextWriter.Write(outputFile, text);
             return true;
         }
 
@@ -65,8 +70,9 @@ namespace pdfconverter.Services
 
         public static bool PptToPdf(string inputFile, string outputFile, string password)
         {
-            if (CompoundFileText.IsEncrypted(inputFile)) return false;
-            PdfTextWriter.Write(outputFile, Read(inputFile, CompoundFileText.ReadPpt, ReadPptx));
+            var text = Read(inputFile, password, CompoundFileText.ReadPpt, ReadPptx);
+            if (text == null) return false;
+            PdfTextWriter.Write(outputFile, text);
             return true;
         }
 
@@ -110,6 +116,23 @@ namespace pdfconverter.Services
             }
         }
 
+        /// <summary>
+        /// False only when the Word or PowerPoint file is an encrypted OOXML package and
+        /// <paramref name="password"/> does not open it.
+        /// </summary>
+        public static bool PackagePasswordFits(string path, string password)
+        {
+            try
+            {
+                using (var package = DecryptPackage(path, password))
+                    return package != null;
+            }
+            catch (Exception)
+            {
+                return true;
+            }
+        }
+
         /// <summary>Opens the file for reading while other programs may still read or write it.</summary>
         internal static FileStream OpenShared(string path)
         {
@@ -121,13 +144,44 @@ namespace pdfconverter.Services
             return new ExcelReaderConfiguration { Password = string.IsNullOrEmpty(password) ? null : password };
         }
 
-        /// <summary>Reads a compound (binary Office) file or else an OOXML package.</summary>
-        private static IList<string> Read(string path, Func<RootStorage, IList<string>> readCompound,
+        /// <summary>
+        /// Reads a compound (binary Office) file or else an OOXML package, also one kept encrypted
+        /// in a compound file; null when <paramref name="password"/> does not open that.
+        /// </summary>
+        private static IList<string> Read(string path, string password, Func<RootStorage, IList<string>> readCompound,
             Func<Stream, IList<string>> readPackage)
         {
+            if (CompoundFileText.IsEncrypted(path))
+                using (var package = DecryptPackage(path, password))
+                    return package == null ? null : readPackage(package);
+
             using (var stream = OpenShared(path))
             using (var root = CompoundFileText.Open(stream))
                 return root != null ? readCompound(root) : readPackage(stream);
+        }
+
+        /// <summary>
+        /// The OOXML package kept encrypted (ECMA-376 agile or standard) in the compound file, or
+        /// null when <paramref name="password"/> does not open it; throws when the file holds none.
+        /// </summary>
+        private static Stream DecryptPackage(string path, string password)
+        {
+            // EncryptionInfo finds the agile classes by name, only once NPOI.OOXML is loaded.
+            RuntimeHelpers.RunClassConstructor(typeof(NPOI.POIFS.Crypt.Agile.AgileDecryptor).TypeHandle);
+            using (var stream = OpenShared(path))
+            {
+                var fileSystem = new POIFSFileSystem(stream);
+                var decryptor = Decryptor.GetInstance(new EncryptionInfo(fileSystem));
+                if (!decryptor.VerifyPassword(password ?? "")) return null;
+                var package = new MemoryStream();
+                var buffer = new byte[81920];
+                // The stream of standard encryption reads -1 at its end, so Stream.CopyTo fails.
+                using (var data = decryptor.GetDataStream(fileSystem.Root))
+                    for (int read; (read = data.Read(buffer, 0, buffer.Length)) > 0;)
+                        package.Write(buffer, 0, read);
+                package.Position = 0;
+                return package;
+            }
         }
 
         private static IList<string> ReadDocx(Stream stream)

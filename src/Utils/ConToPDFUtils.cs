@@ -33,11 +33,12 @@ namespace pdfconverter.Utils
 
         /// <summary>
         /// True with an empty password when the file is not encrypted; else asks for the
-        /// password and is false when the user cancels.
+        /// password, again while it does not open the file, and is false when the user cancels.
         /// </summary>
         public static bool CheckWordPassword(string path, out string password, Window owner)
         {
-            return AskPassword(CompoundFileText.IsEncrypted(path), _ => true, owner, out password);
+            return AskPassword(CompoundFileText.IsEncrypted(path),
+                p => OfficeToPdfConverter.PackagePasswordFits(path, p), owner, out password);
         }
 
         /// <summary>As <see cref="CheckWordPassword"/>, asking again while the password does not open the workbook.</summary>
@@ -49,7 +50,8 @@ namespace pdfconverter.Utils
 
         public static bool CheckPPTPassword(string path, out string password, Window owner)
         {
-            return AskPassword(CompoundFileText.IsEncrypted(path), _ => true, owner, out password);
+            return AskPassword(CompoundFileText.IsEncrypted(path),
+                p => OfficeToPdfConverter.PackagePasswordFits(path, p), owner, out password);
         }
 
         /// <summary>

@@ -70,6 +70,25 @@ namespace pdfconverter.Tests
             Assert.False(File.Exists(pdf));
         }
 
+        // Data/secret.docx (agile, made by LibreOffice) and Data/secret.pptx (standard) were
+        // encrypted with "secret" by officecrypto-tool; the .pptx's CSP name was then ended with
+        // NUL, as ECMA-376 asks and officecrypto-tool does not.
+        [Theory]
+        [InlineData("secret.docx", "secret", "Secret report The quarterly figures are ready.")]
+        [InlineData("secret.pptx", "secret", "Secret slide one|Secret slide two")]
+        [InlineData("secret.docx", "wrong", null)]
+        public async Task AnEncryptedPackageConvertsOnlyWithItsPassword(string name, string password, string expected)
+        {
+            var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name);
+            var pdf = _files.PathOf("secret.pdf");
+
+            Assert.Equal(expected != null, await Convert(source, pdf, password));
+
+            Assert.Equal(expected != null, File.Exists(pdf));
+            if (expected != null) Assert.Equal(expected, string.Join("|", PageTexts(pdf)));
+            Assert.Equal(expected != null, OfficeToPdfConverter.PackagePasswordFits(source, password));
+        }
+
         [Fact]
         public void CheckAccessIsFalseWhileAnotherHolderLocksTheFile()
         {
@@ -81,19 +100,19 @@ namespace pdfconverter.Tests
         }
 
         /// <summary>Converts as the view model does for the source's kind.</summary>
-        private static Task<bool> Convert(string source, string pdf)
+        private static Task<bool> Convert(string source, string pdf, string password = "")
         {
             var service = new PDFConversionService();
             switch (Path.GetExtension(source))
             {
                 case ".docx":
                 case ".doc":
-                    return service.WordToPDFAsync(source, pdf, 0, 0, "", false, "name");
+                    return service.WordToPDFAsync(source, pdf, 0, 0, password, false, "name");
                 case ".xlsx":
                     return service.ExcelToPDFAsync(source, pdf, 0, 0, "", false, "name");
                 case ".pptx":
                 case ".ppt":
-                    return service.PPTToPDFAsync(source, pdf, 0, 0, "", false, "name");
+                    return service.PPTToPDFAsync(source, pdf, 0, 0, password, false, "name");
                 case ".rtf":
                     return service.RTFToPDFAsync(source, pdf, 0, 0, "");
                 default:
