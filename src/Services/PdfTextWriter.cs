@@ -1,14 +1,17 @@
-// The PDF writer of the local conversions to PDF: plain text in Helvetica on A4 pages, wrapped
-// at the margins and paged (PdfPig's PdfDocumentBuilder).
+// The PDF writer of the local conversions to PDF: plain text in an embedded TrueType font (PDFsharp's
+// Segoe WP, which covers Latin, Greek and Cyrillic) on A4 pages, wrapped at the margins and paged
+// (PdfPig's PdfDocumentBuilder).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
+using PdfSharp.WPFonts;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Fonts.TrueType;
+using UglyToad.PdfPig.Fonts.TrueType.Parser;
+using UglyToad.PdfPig.Fonts.TrueType.Tables.CMapSubTables;
 using UglyToad.PdfPig.Writer;
 
 namespace pdfconverter.Services
@@ -18,15 +21,16 @@ namespace pdfconverter.Services
         private const double FontSize = 11;
         private const double LineHeight = 15;
         private const double Margin = 56;
-        private const string ExtraCharacters = "\u00A1\u00A2\u00A3\u00A4\u00A5\u00A7\u00A8\u00AA\u00AB\u00AF\u00B4\u00B6\u00B7\u00B8\u00BA\u00BB\u00BF\u00C6\u00F8";
-        private const string Substituted = "\u00A0\u2018\u2019\u201A\u201C\u201D\u201E\u2010\u2013\u2014\u2212\u2022";
-        private const string Substitutes = " '''\"\"\"----\u00B7";
+        private const int CharactersPerFont = 255; // the most PdfPig writes in one simple TrueType font
+        private static readonly byte[] FontData = FontDataHelper.SegoeWP;
+        private static readonly ICMapSubTable Glyphs = TrueTypeFontParser.Parse(new TrueTypeDataBytes(FontData)).WindowsUnicodeCMap;
 
         /// <summary>Writes each section from the top of a new page.</summary>
         public static void Write(string outputFile, IEnumerable<string> sections)
         {
             var builder = new PdfDocumentBuilder();
-            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            var font = builder.AddTrueTypeFont(FontData);
+            var fontCharacters = new HashSet<char>();
             var widths = new Dictionary<char, double>();
             PdfPageBuilder page = null;
 
@@ -56,6 +60,13 @@ namespace pdfconverter.Services
                             y = top;
                         }
 
+                        fontCharacters.UnionWith(line);
+                        if (fontCharacters.Count > CharactersPerFont)
+                        {
+                            font = builder.AddTrueTypeFont(FontData);
+                            fontCharacters = new HashSet<char>(line);
+                        }
+
                         if (line.Length > 0) page.AddText(line, FontSize, new PdfPoint(Margin, y), font);
                         y -= LineHeight;
                     }
@@ -66,21 +77,13 @@ namespace pdfconverter.Services
         }
 
         /// <summary>
-        /// The text with only characters the font shows as themselves: PdfPig writes the
-        /// Standard 14 fonts in StandardEncoding, which holds ASCII and <see cref="ExtraCharacters"/>
-        /// but no accented letters. Accents are dropped, quotes and dashes made plain, tabs made
-        /// spaces, control characters dropped and any other character written as '?'.
+        /// The text with only characters the font has: tabs made spaces, control characters dropped
+        /// and any character the font lacks (CJK, for instance) written as '?'.
         /// </summary>
         private static string Showable(string text)
         {
-            var plain = Regex.Replace(text.Normalize(NormalizationForm.FormD), @"\p{Mn}", "")
-                .Replace("\t", "    ").Replace("\u2026", "...");
-            return new string(plain.Where(c => c >= ' ').Select(c =>
-            {
-                if (c < 127 || ExtraCharacters.IndexOf(c) >= 0) return c;
-                var substitute = Substituted.IndexOf(c);
-                return substitute >= 0 ? Substitutes[substitute] : '?';
-            }).ToArray());
+            return new string(text.Normalize().Replace("\t", "    ").Where(c => c >= ' ')
+                .Select(c => Glyphs.CharacterCodeToGlyphIndex(c) > 0 ? c : '?').ToArray());
         }
 
         /// <summary>Breaks <paramref name="text"/> at spaces, or within a word longer than a line.</summary>

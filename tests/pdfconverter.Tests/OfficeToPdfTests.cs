@@ -24,13 +24,13 @@ namespace pdfconverter.Tests
         public void Dispose() => _files.Dispose();
 
         [Theory]
-        [InlineData(".docx", "First line It's cafe - \"fine\"")]
+        [InlineData(".docx", "First line It’s café — “fine”")]
         [InlineData(".doc", "First line Second 1 end")]
         [InlineData(".xlsx", "Name Qty Apple 42")]
         [InlineData(".pptx", "Slide one|Slide two")]
         [InlineData(".ppt", "Title one Box one|Title two")]
-        [InlineData(".rtf", "Hello cafe Second £ line")]
-        [InlineData(".txt", "Plain unicode ? text next")]
+        [InlineData(".rtf", "Hello café Second £ line")]
+        [InlineData(".txt", "Plain ünïcode Ελληνικά Кириллица ? text next")]
         public async Task EachKindConvertsWithItsTextInOrder(string extension, string expected)
         {
             var source = _files.PathOf("source" + extension);
@@ -172,7 +172,7 @@ namespace pdfconverter.Tests
                     File.WriteAllText(path, @"{\rtf1\ansi\ansicpg1252{\fonttbl{\f0 Arial;}}{\*\generator X;}\f0 Hello caf\'e9\par Second \u163? line\par}");
                     break;
                 default:
-                    File.WriteAllText(path, "Plain ünïcode 中 text\r\nnext", Encoding.BigEndianUnicode);
+                    File.WriteAllText(path, "Plain ünïcode Ελληνικά Кириллица 中 text\r\nnext", Encoding.BigEndianUnicode);
                     break;
             }
         }
