@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using PdfSharp.Pdf;
 
@@ -23,30 +24,40 @@ namespace Syncfusion.Pdf.Exporting
         public RectangleF Bounds { get; }
 
         /// <summary>
-        /// The image's pixels, read on first use: JPEG, or 8-bit gray or RGB samples, plain or
-        /// Flate-compressed. Any other form throws.
+        /// The image's pixels, read on first use: 8-bit gray or RGB samples or a JPEG, under any
+        /// chain of ASCIIHex, ASCII85, LZW and Flate filters (DCT only as the last). Any other form throws.
         /// </summary>
         public Image Image => _image ?? (_image = Decode(XObject));
 
         internal PdfDictionary XObject { get; }
 
+        private static readonly string[] Unfilters = { "/ASCIIHexDecode", "/ASCII85Decode", "/LZWDecode", "/FlateDecode" };
+
         private static Image Decode(PdfDictionary xObject)
         {
-            var filter = xObject.Elements.GetName("/Filter");
-            if (filter == "/DCTDecode")
+            var filter = xObject.Elements["/Filter"];
+            var filters = (filter as PdfArray)?.Elements.Select(f => f.ToString()).ToArray() ?? (filter == null ? new string[0] : new[] { filter.ToString() });
+            bool jpeg = filters.LastOrDefault() == "/DCTDecode";
+            if (filters.Take(filters.Length - (jpeg ? 1 : 0)).Any(f => !Unfilters.Contains(f)))
             {
-                return Image.FromStream(new MemoryStream(xObject.Stream.Value));
+                throw new NotSupportedException("Image filters not supported: " + filter);
+            }
+
+            // PDFsharp undoes the filters in order; its DCTDecode leaves the JPEG as it is.
+            var samples = xObject.Stream.UnfilteredValue;
+            if (jpeg)
+            {
+                return Image.FromStream(new MemoryStream(samples));
             }
 
             int width = xObject.Elements.GetInteger("/Width");
             int height = xObject.Elements.GetInteger("/Height");
             int components = Components(xObject.Elements["/ColorSpace"]);
-            if ((filter != "" && filter != "/FlateDecode") || xObject.Elements.GetInteger("/BitsPerComponent") != 8 || (components != 1 && components != 3))
+            if (xObject.Elements.GetInteger("/BitsPerComponent") != 8 || (components != 1 && components != 3))
             {
-                throw new NotSupportedException("Image form not supported: " + filter);
+                throw new NotSupportedException("Image form not supported.");
             }
 
-            var samples = xObject.Stream.UnfilteredValue;
             if (samples.Length < width * height * components)
             {
                 throw new InvalidDataException("Image data is short.");

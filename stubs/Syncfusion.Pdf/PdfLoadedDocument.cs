@@ -13,10 +13,15 @@ namespace Syncfusion.Pdf.Parsing
         private readonly PdfDocument _document;
         private PdfCompressionLevel _compression;
 
-        /// <summary>Opens the file for changes; a wrong password throws.</summary>
+        /// <summary>
+        /// Opens the file for changes with its open or owner password; a wrong password throws.
+        /// PDFsharp changes a file in place only when it has no password or is given the owner one
+        /// (and then saves it unprotected). Given the open password, only the pages are copied, into
+        /// a new document saved under that password; bookmarks and forms stay behind.
+        /// </summary>
         public PdfLoadedDocument(string file, string password)
         {
-            _document = PdfReader.Open(file, password, PdfDocumentOpenMode.Modify);
+            _document = PdfReader.Open(file, password, PdfDocumentOpenMode.Modify, args => args.Abort = true) ?? CopyPages(file, password);
             Pages = new PdfLoadedPageCollection(_document);
         }
 
@@ -78,6 +83,26 @@ namespace Syncfusion.Pdf.Parsing
         }
 
         public void Close(bool completely) => _document.Dispose();
+
+        private static PdfDocument CopyPages(string file, string password)
+        {
+            var copy = new PdfDocument();
+            using (var source = PdfReader.Open(file, password, PdfDocumentOpenMode.Import))
+            {
+                foreach (var page in source.Pages)
+                {
+                    copy.AddPage(page);
+                }
+            }
+
+            if (!string.IsNullOrEmpty(password))
+            {
+                // With no owner password set, PDFsharp gives the owner the open password too.
+                copy.SecuritySettings.UserPassword = password;
+            }
+
+            return copy;
+        }
     }
 
     public class PdfLoadedPageCollection

@@ -9,6 +9,9 @@ using System.Threading.Tasks;
 using pdfconverter.Services;
 using pdfconverter.Utils;
 using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Filters;
+using PdfSharp.Pdf.IO;
 using Xunit;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 
@@ -19,7 +22,7 @@ namespace pdfconverter.Tests
         [Theory]
         [InlineData(0, 75, 75)]
         [InlineData(2, 220, 200)]
-        public async Task ImagesAboveTheModesLimitAreScaledDownToIt(int mode, double jpegPpi, double pngPpi)
+        public async Task ImagesAboveTheModesLimitAreScaledDownToIt(int mode, double limit, double pngPpi)
         {
             using (var files = new TestFiles())
             {
@@ -34,17 +37,21 @@ namespace pdfconverter.Tests
                 {
                     var old = before.GetPage(1).GetImages().ToList();
                     var images = after.GetPage(1).GetImages().ToList();
-                    Assert.InRange(images[0].WidthInSamples * 72 / images[0].BoundingBox.Width, jpegPpi - 1, jpegPpi);
-                    Assert.InRange(images[0].HeightInSamples * 72 / images[0].BoundingBox.Height, jpegPpi - 1, jpegPpi);
+                    foreach (var image in new[] { images[0], images[2] })
+                    {
+                        Assert.InRange(image.WidthInSamples * 72 / image.BoundingBox.Width, limit - 1, limit);
+                        Assert.InRange(image.HeightInSamples * 72 / image.BoundingBox.Height, limit - 1, limit);
+                    }
+
                     Assert.InRange(images[1].WidthInSamples * 72 / images[1].BoundingBox.Width, pngPpi - 1, pngPpi);
                     Assert.Equal(pngPpi == 200, old[1].RawBytes.SequenceEqual(images[1].RawBytes));
                 }
             }
         }
 
-        // PDFsharp changes a protected file only when given its owner password (Encrypt's "-owner").
+        // The open password is enough, and the output opens with it alone.
         [Theory]
-        [InlineData("secret-owner", true)]
+        [InlineData("secret", true)]
         [InlineData("wrong", false)]
         public async Task OnlyTheRightPasswordOpensAProtectedFile(string password, bool opens)
         {
@@ -56,6 +63,11 @@ namespace pdfconverter.Tests
                 Assert.Equal(opens, await new PDFConversionService().CompressPDFAsync(input, output, 1, password, false));
 
                 Assert.Equal(opens, File.Exists(output));
+                if (opens)
+                {
+                    Assert.Throws<PdfReaderException>(() => PdfReader.Open(output, PdfDocumentOpenMode.Import));
+                    PdfReader.Open(output, password, PdfDocumentOpenMode.Import).Dispose();
+                }
             }
         }
 
@@ -73,7 +85,10 @@ namespace pdfconverter.Tests
             }
         }
 
-        /// <summary>A page with a 600 PPI JPEG, then a 200 PPI PNG (stored Flate), each placed 2 x 1.5 inches.</summary>
+        /// <summary>
+        /// A page with a 600 PPI JPEG, then a 200 PPI PNG (stored Flate), each placed 2 x 1.5 inches,
+        /// then a 320 PPI PNG placed 1 x 0.75 inches, stored as other libraries do: Flate, then ASCII85.
+        /// </summary>
         private static string MakePhotoPdf(TestFiles files)
         {
             var document = new PdfSharp.Pdf.PdfDocument();
@@ -81,7 +96,13 @@ namespace pdfconverter.Tests
             {
                 graphics.DrawImage(NoisyImage(1200, 900, ImageFormat.Jpeg), 50, 50, 144, 108);
                 graphics.DrawImage(NoisyImage(400, 300, ImageFormat.Png), 250, 50, 144, 108);
+                graphics.DrawImage(NoisyImage(320, 240, ImageFormat.Png), 450, 50, 72, 54);
             }
+
+            var xObjects = document.Pages[0].Resources.Elements.GetDictionary("/XObject").Elements;
+            var chained = xObjects.Keys.Select(xObjects.GetDictionary).Single(x => x.Elements.GetInteger("/Width") == 320);
+            chained.Stream.Value = Filtering.Ascii85Decode.Encode(chained.Stream.Value);
+            chained.Elements["/Filter"] = new PdfArray(document, new PdfName("/ASCII85Decode"), new PdfName("/FlateDecode"));
 
             var path = files.PathOf("photo.pdf");
             document.Save(path);
