@@ -121,6 +121,7 @@ namespace pdfconverter.Models
                            args.Password = password;
                        }))
                 {
+                    // A cancelled prompt leaves no document, which fails as a damaged file does.
                     PageCount = document.PageCount;
                 }
             }
