@@ -48,10 +48,10 @@ namespace pdfconverter.Utils
                 p => OfficeToPdfConverter.ExcelPasswordFits(path, p), owner, out password);
         }
 
+        /// <summary>As <see cref="CheckWordPassword"/>: both are checked the same way.</summary>
         public static bool CheckPPTPassword(string path, out string password, Window owner)
         {
-            return AskPassword(CompoundFileText.IsEncrypted(path),
-                p => OfficeToPdfConverter.PackagePasswordFits(path, p), owner, out password);
+            return CheckWordPassword(path, out password, owner);
         }
 
         /// <summary>
