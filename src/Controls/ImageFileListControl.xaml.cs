@@ -42,7 +42,7 @@ namespace pdfconverter.Controls
                 if (viewModel.SelectedPageItems == null)
                     viewModel.SelectedPageItems = new ObservableCollection<object>();
                     
-                SyncSelectionToViewModel();
+                SelectedPageItems_CollectionChanged(viewModel.SelectedPageItems, null);
                 
                 // Subscribe to ViewModel collection change events
                 if (viewModel.SelectedPageItems is INotifyCollectionChanged observableCollection)
@@ -59,7 +59,8 @@ namespace pdfconverter.Controls
                 viewModel.PropertyChanged += ViewModel_PropertyChanged;
             }
             
-            // Listen for Unloaded
+            // Listen for Unloaded, once however often the control is loaded
+            this.Unloaded -= ImageFileListControl_Unloaded;
             this.Unloaded += ImageFileListControl_Unloaded;
         }
         
@@ -377,15 +378,25 @@ namespace pdfconverter.Controls
                             else if (Directory.Exists(file))
                             {
                                 // Recursive search for valid images, one pattern per extension
-                                foreach (var ext in allowedExts)
+                                try
                                 {
-                                    // Each allowed extension is searched separately across all
-                                    // subfolders, so one file can be found twice when patterns
-                                    // overlap; the later Distinct call removes such repeats. The
-                                    // folder branch keeps whatever the search pattern returns,
-                                    // without the per-file extension check used for single files.
-                                    var subFiles = Directory.GetFiles(file, "*" + ext, SearchOption.AllDirectories);
-                                    allowedFiles.AddRange(subFiles);
+                                    foreach (var ext in allowedExts)
+                                    {
+                                        // Each allowed extension is searched separately across all
+                                        // subfolders, so one file can be found twice when patterns
+                                        // overlap; the later Distinct call removes such repeats. The
+                                        // folder branch keeps whatever the search pattern returns,
+                                        // without the per-file extension check used for single files.
+                                        var subFiles = Directory.GetFiles(file, "*" + ext, SearchOption.AllDirectories);
+                                        allowedFiles.AddRange(subFiles);
+                                    }
+                                }
+                                catch (UnauthorizedAccessException)
+                                {
+                                    // A subfolder that cannot be read stops the drop, as it stops Add Folder.
+                                    ModernMessageBox.Show(Properties.Resources.OpenFolderAccessDeniedMessgae, UtilManager.GetProductName());
+                                    e.Handled = true;
+                                    return;
                                 }
                             }
                         }

@@ -31,6 +31,7 @@ namespace pdfconverter.Utils
                     double maxPPI = GetImageOffset(compressMode);
 
                     PdfLoadedDocument pdf = new PdfLoadedDocument((string)(LongPathFile)inputFile, password);
+                    bool committed = false;
 
                     try
                     {
@@ -165,8 +166,8 @@ namespace pdfconverter.Utils
 
                         pdf.SaveProgress += (s, a) =>
                         {
-                            // Throwing here aborts the save. The catch below then deletes any
-                            // partial output and rethrows the cancellation.
+                            // Throwing here aborts the save. Disposing the uncommitted stream then
+                            // removes the partial output, and the catch below rethrows the cancellation.
                             cancellationToken.ThrowIfCancellationRequested();
                             double nextProgress = 0.5 + a.Progress * 0.5;
                             // The reported value only ever increases, even if the save events step
@@ -183,14 +184,16 @@ namespace pdfconverter.Utils
                             //另存为
                             pdf.Save(fs);
                             fs.Commit(null);
+                            committed = true;
                         }
                     }
                     catch (Exception)
                     {
-                        // 保存失败时，清理可能已经写出的部分文件。
+                        // Until the commit, the output is written beside the target, and disposing
+                        // the stream removes it; a file at the target is only this run's once committed.
                         try
                         {
-                            if (System.IO.File.Exists((string)(LongPathFile)outputfileName))
+                            if (committed && System.IO.File.Exists((string)(LongPathFile)outputfileName))
                             {
                                 System.IO.File.Delete((string)(LongPathFile)outputfileName);
                             }

@@ -114,9 +114,14 @@ namespace pdfconverter.Utils
 
         public void Dispose()
         {
-            if (_disposed) return;
-            _disposed = true;
-            _cts.Cancel();
+            // The flag and the cancel share the lock with the exiting workers, so none of them
+            // frees the token source before it is cancelled, and a second Dispose returns here.
+            lock (_workerLock)
+            {
+                if (_disposed) return;
+                _disposed = true;
+                _cts.Cancel();
+            }
             while (_queue.TryDequeue(out var item))
                 item.TaskSource.TrySetCanceled();
             lock (_workerLock)

@@ -835,7 +835,8 @@ namespace pdfconverter.ViewModels
                     foreach (string ext in allowedExtensions)
                     {
                         string[] files_ = Directory.GetFiles(folderPath, "*" + ext, SearchOption.AllDirectories);
-                        allFiles.AddRange(files_);
+                        // On Windows "*.doc" also finds ".docx", so only the exact extension is kept.
+                        allFiles.AddRange(files_.Where(f => string.Equals(Path.GetExtension(f), ext, StringComparison.OrdinalIgnoreCase)));
                     }
 
                     files = allFiles.ToArray();
@@ -1177,11 +1178,11 @@ namespace pdfconverter.ViewModels
                             return;
                         }
                     }
-
-                    // Each file is deselected as soon as it passes checking. A return on a later
-                    // file leaves the earlier ones already deselected.
-                    f.FileSelected = false;
                 }
+
+                // The files are deselected only once all of them pass checking, so a return above
+                // keeps the user's selection.
+                foreach (var f in selectedFiles) f.FileSelected = false;
 
                 // 检查输出目录是否存在，不存在则创建
                 try
@@ -1402,10 +1403,18 @@ namespace pdfconverter.ViewModels
                     }
                 }
 
+                // The tasks read the type and its settings as they are now, since the user may
+                // switch type while the batch runs.
+                var isConvertToPDF = IsConvertToPDF();
+                var useOnlineMode = UseOnlineMode;
+                var formatEnum = GetOutputFormatEnum();
+
                 // 创建所有转换任务（每个任务独立捕获异常）
                 List<Task> conversionTasks = new List<Task>();
                 foreach (var file in selectedFiles2)
                 {
+                    if (!isConvertToPDF) SyncSettingsToFileItem(file);
+
                     // Each file runs in its own task. Its own catch turns any exception into a
                     // per-file failure, so one bad file does not stop the others.
                     var conversionTask = Task.Run(TaskExceptionHelper.ExceptionBoundary(async () =>
@@ -1438,7 +1447,7 @@ namespace pdfconverter.ViewModels
                             string outputFile = null;
 
                             // PDF 输出：使用专门的方法
-                            if (IsConvertToPDF())
+                            if (isConvertToPDF)
                             {
                                 // A file without a precomputed name, or with an empty one (all 11
                                 // candidates taken), is marked failed and counted as a failure
@@ -1454,11 +1463,11 @@ namespace pdfconverter.ViewModels
                                     return;
                                 }
 
-                                switch (CurrentConvertType)
+                                switch (convertType)
                                 {
                                     case ConvertType.WordToPDF:
                                         convertSuccess = await _conversionService.WordToPDFAsync(
-                                            file.convertFile, outputFile, 0, 0, file.PassWord, UseOnlineMode,
+                                            file.convertFile, outputFile, 0, 0, file.PassWord, useOnlineMode,
                                             file.FileName);
                                         if (convertSuccess)
                                         {
@@ -1470,7 +1479,7 @@ namespace pdfconverter.ViewModels
                                         break;
                                     case ConvertType.ExcelToPDF:
                                         convertSuccess = await _conversionService.ExcelToPDFAsync(
-                                            file.convertFile, outputFile, 0, 0, file.PassWord, UseOnlineMode,
+                                            file.convertFile, outputFile, 0, 0, file.PassWord, useOnlineMode,
                                             file.FileName);
                                         if (convertSuccess)
                                         {
@@ -1482,7 +1491,7 @@ namespace pdfconverter.ViewModels
                                         break;
                                     case ConvertType.PPTToPDF:
                                         convertSuccess = await _conversionService.PPTToPDFAsync(
-                                            file.convertFile, outputFile, 0, 0, file.PassWord, UseOnlineMode,
+                                            file.convertFile, outputFile, 0, 0, file.PassWord, useOnlineMode,
                                             file.FileName);
                                         if (convertSuccess)
                                         {
@@ -1524,10 +1533,6 @@ namespace pdfconverter.ViewModels
                             else
                             {
                                 // 其他格式转换：使用原来的方法
-                                SyncSettingsToFileItem(file);
-
-                                var formatEnum = GetOutputFormatEnum();
-
                                 var outputFolder = GetOutputFolder();
                                 if (string.IsNullOrWhiteSpace(outputFolder))
                                     outputFolder = Path.GetDirectoryName(file.convertFile);
@@ -1535,7 +1540,7 @@ namespace pdfconverter.ViewModels
                                 convertSuccess = await Task.Run(async () =>
                                     await _conversionService.DoConvert(file, formatEnum,
                                         outputFolder,
-                                        UseOnlineMode));
+                                        useOnlineMode));
                             }
 
                             var result = convertSuccess;
@@ -2683,9 +2688,9 @@ namespace pdfconverter.ViewModels
         /// </summary>
         private void ShowSuccessMessageBox(ImageToPDFStatusModel statusList, int totalCount, int failedCount)
         {
-            // Returns without a dialog only when nothing succeeded and there is no status entry at
-            // all.
-            if (totalCount - failedCount <= 0 && statusList.Count <= 0) return;
+            // Returns without a dialog when nothing succeeded or there is no status entry at all,
+            // as after a cancel before the first item.
+            if (totalCount - failedCount <= 0 || statusList.Count <= 0) return;
 
             FileWatcherHelper.Instance.TryShowNotify(statusList[0].FilePath);
 
@@ -3027,6 +3032,8 @@ namespace pdfconverter.ViewModels
         private async Task<int> CompressPDFFilesAsync(List<ConvertFileItem> files)
         {
             int successCount = 0;
+            // Read once, as switching type during the batch changes it.
+            var useOnlineMode = UseOnlineMode;
 
             try
             {
@@ -3055,7 +3062,7 @@ namespace pdfconverter.ViewModels
                         if (file.PassWord == null) file.PassWord = "";
 
                         fileSuccess = await _conversionService.CompressPDFAsync(file.convertFile, outputFileName,
-                            file.CompressMode, file.PassWord, UseOnlineMode);
+                            file.CompressMode, file.PassWord, useOnlineMode);
 
                         if (fileSuccess)
                         {

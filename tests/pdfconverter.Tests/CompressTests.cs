@@ -85,6 +85,37 @@ namespace pdfconverter.Tests
             }
         }
 
+        // The output is written beside the target, so a run stopped during the image work leaves
+        // a file already at the output path as it was.
+        [Fact]
+        public async Task ACancelledRunKeepsTheFileAlreadyAtTheOutputPath()
+        {
+            using (var files = new TestFiles())
+            using (var cancellation = new CancellationTokenSource())
+            {
+                var input = MakePhotoPdf(files);
+                var output = files.PathOf("small.pdf");
+                File.WriteAllText(output, "kept");
+
+                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.ComputePDFSize(input, 0, output, "", new CancelOnProgress(cancellation), cancellation.Token));
+
+                Assert.Equal("kept", File.ReadAllText(output));
+                Assert.Single(Directory.GetFiles(files.Folder, "small.pdf*"));
+            }
+        }
+
+        private sealed class CancelOnProgress : IProgress<double>
+        {
+            private readonly CancellationTokenSource _cancellation;
+
+            public CancelOnProgress(CancellationTokenSource cancellation) => _cancellation = cancellation;
+
+            public void Report(double value)
+            {
+                if (value > 0) _cancellation.Cancel();
+            }
+        }
+
         /// <summary>
         /// A page with a 600 PPI JPEG, then a 200 PPI PNG (stored Flate), each placed 2 x 1.5 inches,
         /// then a 320 PPI PNG placed 1 x 0.75 inches, stored as other libraries do: Flate, then ASCII85.
