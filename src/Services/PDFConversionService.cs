@@ -71,7 +71,7 @@ namespace pdfconverter.Services
         {
             return online
                 ? RunAsync(outputFile, () => OnlineConvertClient.Default.CompressAsync(inputFile, outputFile, compressMode, password))
-                : CompressPDFUtils.ComputePDFSize(inputFile, compressMode, outputFile, password);
+                : CompressPDFUtils.CompressPDF(inputFile, compressMode, outputFile, password);
         }
 
         /// <summary>A failure, thrown or returned, gives false and leaves nothing at <paramref name="outputPath"/>.</summary>

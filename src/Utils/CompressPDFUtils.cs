@@ -16,7 +16,7 @@ namespace pdfconverter.Utils
 {
     public static class CompressPDFUtils
     {
-        public static async Task<bool> ComputePDFSize(string inputFile, int compressMode, string outputfileName, string password, IProgress<double> progress = null, CancellationToken cancellationToken = default)
+        public static async Task<bool> CompressPDF(string inputFile, int compressMode, string outputfileName, string password, IProgress<double> progress = null, CancellationToken cancellationToken = default)
         {
             // Checked before the work is queued, so an already cancelled call starts no work.
             cancellationToken.ThrowIfCancellationRequested();
@@ -28,7 +28,7 @@ namespace pdfconverter.Utils
                     cancellationToken.ThrowIfCancellationRequested();
                     progress?.Report(0.0);
 
-                    double maxPPI = GetImageOffset(compressMode);
+                    double maxPPI = GetMaxPPI(compressMode);
 
                     PdfLoadedDocument pdf = new PdfLoadedDocument((string)(LongPathFile)inputFile, password);
                     bool committed = false;
@@ -148,8 +148,6 @@ namespace pdfconverter.Utils
                                         catch
                                         {
                                         }
-
-                                        img = null;
                                     }
                                 }
 
@@ -236,7 +234,7 @@ namespace pdfconverter.Utils
         /// Maps the mode to the highest PPI kept. Mode 0 keeps 75 and mode 1 keeps 110. Any other
         /// value, including unknown ones, keeps 220.
         /// </summary>
-        private static double GetImageOffset(int mode)
+        private static double GetMaxPPI(int mode)
         {
             if (mode == 0)
             {
@@ -255,9 +253,6 @@ namespace pdfconverter.Utils
         //修改图片大小
         private static System.Drawing.Image ResizeImage(System.Drawing.Image imgToResize, RectangleF bounds, double maxPPI)
         {
-            var imgX = imgToResize.Width;
-            var imgY = imgToResize.Height;
-
             var pageX = bounds.Width * 2.54 / 72.0;
             var pageY = bounds.Height * 2.54 / 72.0;
 
@@ -277,13 +272,13 @@ namespace pdfconverter.Utils
                 {
                     return null;
                 }
-                System.Drawing.Bitmap m_Image2 = new System.Drawing.Bitmap(mX, mY);
-                System.Drawing.Graphics mgraph2 = System.Drawing.Graphics.FromImage(m_Image2);
-                mgraph2.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                mgraph2.DrawImage(imgToResize, 0, 0, mX, mY);
-                mgraph2.Dispose();
+                System.Drawing.Bitmap resizedImage = new System.Drawing.Bitmap(mX, mY);
+                System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(resizedImage);
+                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                graphics.DrawImage(imgToResize, 0, 0, mX, mY);
+                graphics.Dispose();
 
-                return m_Image2;
+                return resizedImage;
             }
             return null;
         }

@@ -225,7 +225,7 @@ namespace OnlineConvertServer
                         done = OfficeToPdfConverter.PptToPdf(task.Input, task.Output, request.PdfPassword);
                         break;
                     case "PdfCompress":
-                        done = await CompressPDFUtils.ComputePDFSize(task.Input, request.CompressMode == 2 ? 0 : 1, task.Output, request.PdfPassword);
+                        done = await CompressPDFUtils.CompressPDF(task.Input, request.CompressMode == 2 ? 0 : 1, task.Output, request.PdfPassword);
                         break;
                     default:
                         done = ConvertPdf(task, format);

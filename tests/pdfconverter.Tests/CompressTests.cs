@@ -79,7 +79,7 @@ namespace pdfconverter.Tests
                 var input = MakePhotoPdf(files);
                 var output = files.PathOf("small.pdf");
 
-                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.ComputePDFSize(input, 0, output, "", null, new CancellationToken(true)));
+                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.CompressPDF(input, 0, output, "", null, new CancellationToken(true)));
 
                 Assert.False(File.Exists(output));
             }
@@ -97,7 +97,7 @@ namespace pdfconverter.Tests
                 var output = files.PathOf("small.pdf");
                 File.WriteAllText(output, "kept");
 
-                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.ComputePDFSize(input, 0, output, "", new CancelOnProgress(cancellation), cancellation.Token));
+                await Assert.ThrowsAsync<OperationCanceledException>(() => CompressPDFUtils.CompressPDF(input, 0, output, "", new CancelOnProgress(cancellation), cancellation.Token));
 
                 Assert.Equal("kept", File.ReadAllText(output));
                 Assert.Single(Directory.GetFiles(files.Folder, "small.pdf*"));
