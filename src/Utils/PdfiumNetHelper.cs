@@ -63,7 +63,7 @@ namespace pdfconverter.Utils
             IProgress<double> progress, CancellationToken cancellationToken)
         {
             return SplitAsync(file, password, outputFolder,
-                pageCount => PageRangeHelper.TryParsePageRange2(rangeText, out var groups, out var max) && max < pageCount ? groups : null,
+                pageCount => PageRangeHelper.TryParsePageRange(rangeText, out var groups, out var max) && max < pageCount ? groups : null,
                 progress, cancellationToken);
         }
 
@@ -136,7 +136,7 @@ namespace pdfconverter.Utils
         /// Parses 1-based pages such as "1-3,5" into one group of 0-based page indexes per comma part;
         /// <paramref name="max"/> is the largest index. False for anything else, page 0 or a backward range.
         /// </summary>
-        public static bool TryParsePageRange2(string text, out int[][] pageIndexes, out int max)
+        public static bool TryParsePageRange(string text, out int[][] pageIndexes, out int max)
         {
             pageIndexes = null;
             max = -1;

@@ -1146,7 +1146,7 @@ namespace pdfconverter.ViewModels
                     if (f.PageSplitMode == 0)
                     {
                         // 页码范围模式：校验页码范围格式
-                        if (PageRangeHelper.TryParsePageRange2(f.PageSplitModeStr, out var indexes, out var max) &&
+                        if (PageRangeHelper.TryParsePageRange(f.PageSplitModeStr, out var indexes, out var max) &&
                             CheckPageRange(indexes, f.PageCount - 1))
                         {
                             /* 页码范围有效 */

@@ -82,7 +82,7 @@ namespace pdfconverter.Tests
         [InlineData("4-4", "3")]
         public void RangeParserGivesZeroBasedGroups(string text, string expected)
         {
-            Assert.True(PageRangeHelper.TryParsePageRange2(text, out var groups, out _));
+            Assert.True(PageRangeHelper.TryParsePageRange(text, out var groups, out _));
             Assert.Equal(expected, string.Join("|", groups.Select(g => string.Join(" ", g))));
         }
 
@@ -95,7 +95,7 @@ namespace pdfconverter.Tests
         [InlineData("")]
         public void RangeParserRefusesOtherText(string text)
         {
-            Assert.False(PageRangeHelper.TryParsePageRange2(text, out _, out _));
+            Assert.False(PageRangeHelper.TryParsePageRange(text, out _, out _));
         }
 
         [Theory]
