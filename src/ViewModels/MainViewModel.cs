@@ -105,9 +105,8 @@ namespace pdfconverter.ViewModels
                 {
                     base.DragOver(dropInfo);
                 }
-                else if (dropInfo.Data is System.Collections.IEnumerable)
+                else if (dropInfo.Data is System.Collections.IEnumerable items)
                 {
-                    var items = dropInfo.Data as System.Collections.IEnumerable;
                     var allValid = true;
                     foreach (var item in items)
                         if (!(item is ToimagePage))
@@ -834,9 +833,9 @@ namespace pdfconverter.ViewModels
                     List<string> allFiles = new List<string>();
                     foreach (string ext in allowedExtensions)
                     {
-                        string[] files_ = Directory.GetFiles(folderPath, "*" + ext, SearchOption.AllDirectories);
+                        string[] extensionFiles = Directory.GetFiles(folderPath, "*" + ext, SearchOption.AllDirectories);
                         // On Windows "*.doc" also finds ".docx", so only the exact extension is kept.
-                        allFiles.AddRange(files_.Where(f => string.Equals(Path.GetExtension(f), ext, StringComparison.OrdinalIgnoreCase)));
+                        allFiles.AddRange(extensionFiles.Where(f => string.Equals(Path.GetExtension(f), ext, StringComparison.OrdinalIgnoreCase)));
                     }
 
                     files = allFiles.ToArray();
@@ -1322,9 +1321,9 @@ namespace pdfconverter.ViewModels
             }
 
             // 常规 PDF 转换逻辑
-            var selectedFiles2 = Files.Where(f => f.FileSelected == true).ToList();
+            var filesToConvert = Files.Where(f => f.FileSelected == true).ToList();
 
-            if (selectedFiles2.Count == 0)
+            if (filesToConvert.Count == 0)
             {
                 ModernMessageBox.Show(Resources.FileConvertMsgAddFileOneFile, UtilManager.GetProductName());
                 return;
@@ -1384,8 +1383,8 @@ namespace pdfconverter.ViewModels
                 // 统计转换模式偏好
                 GAManager.SendEvent($"Converter_{CurrentConvertType}", "IsOnlineConvert", $"{UseOnlineMode}", 1);
                 GAManager.SendEvent($"Converter_{CurrentConvertType}", "IsOCR",
-                    selectedFiles2[0]?.WithOCR.ToString(), 1);
-                GAManager.SendEvent($"Converter_{CurrentConvertType}", "FileCount", $"{selectedFiles2.Count}", 1);
+                    filesToConvert[0]?.WithOCR.ToString(), 1);
+                GAManager.SendEvent($"Converter_{CurrentConvertType}", "FileCount", $"{filesToConvert.Count}", 1);
                 int successCount = 0;
                 int failCount = 0;
 
@@ -1395,7 +1394,7 @@ namespace pdfconverter.ViewModels
                 if (IsConvertToPDF())
                 {
                     HashSet<string> usedOutputFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var file in selectedFiles2)
+                    foreach (var file in filesToConvert)
                     {
                         var dir = GetEffectiveOutputDir(file.convertFile);
                         pdfOutputFiles[file] =
@@ -1411,7 +1410,7 @@ namespace pdfconverter.ViewModels
 
                 // 创建所有转换任务（每个任务独立捕获异常）
                 List<Task> conversionTasks = new List<Task>();
-                foreach (var file in selectedFiles2)
+                foreach (var file in filesToConvert)
                 {
                     if (!isConvertToPDF) SyncSettingsToFileItem(file);
 
@@ -1543,11 +1542,9 @@ namespace pdfconverter.ViewModels
                                         useOnlineMode));
                             }
 
-                            var result = convertSuccess;
-
                             file.FileSelected = false;
 
-                            if (result)
+                            if (convertSuccess)
                             {
                                 Application.Current?.Dispatcher.Invoke(() => file.ConvertStatus =
                                     FileCovertStatus.ConvertSucc);
@@ -1588,7 +1585,7 @@ namespace pdfconverter.ViewModels
                      OutputPathMode == 1) &&
                     successCount > 0 && failCount == 0)
                 {
-                    var firstSuccessFile = selectedFiles2.FirstOrDefault(f =>
+                    var firstSuccessFile = filesToConvert.FirstOrDefault(f =>
                         f.ConvertStatus == FileCovertStatus.ConvertSucc);
                     if (firstSuccessFile != null && !string.IsNullOrWhiteSpace(firstSuccessFile.outputFile))
                         // 打开文件或文件夹
@@ -1856,9 +1853,9 @@ namespace pdfconverter.ViewModels
                                 // An image that fails to load still gets a disabled row marked
                                 // failed, so the user can see which file failed. It is not
                                 // selectable and is never converted.
-                                var page = new ToimagePage((Bitmap)null,
+                                var page = new ToimagePage(null,
                                     filePath,
-                                    (string)null,
+                                    null,
                                     GetUniqueImageDisplayFileName(filePath, reservedDisplayNames));
                                 page.IndexString = (PageList.Count + 1).ToString();
                                 page.IsSucceed = false;
@@ -3126,8 +3123,7 @@ namespace pdfconverter.ViewModels
                 var fileInfo = new FileInfo(filePath);
                 if (fileInfo.Exists)
                 {
-                    long bytes = fileInfo.Length;
-                    return FormatFileSize(bytes);
+                    return FormatFileSize(fileInfo.Length);
                 }
             }
             catch (Exception)
@@ -3543,8 +3539,7 @@ namespace pdfconverter.ViewModels
                 var fileInfo = new FileInfo(fileItem.convertFile);
                 if (fileInfo.Exists)
                 {
-                    long bytes = fileInfo.Length;
-                    fileItem.FileSize = FormatFileSize(bytes);
+                    fileItem.FileSize = FormatFileSize(fileInfo.Length);
                     // 压缩后的大小在转换完成后更新
                     fileItem.CompressedSize = string.Empty;
                 }
