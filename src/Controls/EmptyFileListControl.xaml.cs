@@ -298,11 +298,9 @@ namespace pdfconverter.Controls
             if (string.IsNullOrWhiteSpace(rootFolder) || allowedExtensions == null || allowedExtensions.Length == 0)
                 return Array.Empty<string>();
 
-            string normalizedRootFolder;
-
             // Normalising first makes the root comparison and the visited set work on one path
             // form. It can throw on a malformed path.
-            normalizedRootFolder = Path.GetFullPath(rootFolder);
+            var normalizedRootFolder = Path.GetFullPath(rootFolder);
 
             var allowedSet = new HashSet<string>(
                 allowedExtensions.Where(ext => !string.IsNullOrWhiteSpace(ext)),

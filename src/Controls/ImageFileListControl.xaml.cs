@@ -116,9 +116,9 @@ namespace pdfconverter.Controls
                         // Save current selection
                         var selectedItems = ImageListBox.SelectedItems.Cast<object>().ToList();
                         
-                        var copy = vm.PageList;
+                        var pageList = vm.PageList;
                         ImageListBox.ItemsSource = null;
-                        ImageListBox.ItemsSource = copy;
+                        ImageListBox.ItemsSource = pageList;
                         
                         // Restore selection
                         ImageListBox.SelectedItems.Clear();
@@ -126,7 +126,7 @@ namespace pdfconverter.Controls
                         {
                             // Only items still present in the list are selected again, so a page
                             // removed in the meantime is not put back into the selection.
-                            if (copy.Cast<object>().Contains(item))
+                            if (pageList.Cast<object>().Contains(item))
                             {
                                 ImageListBox.SelectedItems.Add(item);
                             }
@@ -360,7 +360,7 @@ namespace pdfconverter.Controls
                         var allowedExts = GetCurrentAllowedExtensions();
                         // The lookup ignores case, so files ending in .JPG and .jpg are both
                         // accepted.
-                        var hashSet = new HashSet<string>(allowedExts, StringComparer.OrdinalIgnoreCase);
+                        var allowedExtSet = new HashSet<string>(allowedExts, StringComparer.OrdinalIgnoreCase);
 
                         // Handle both files and directories
                         foreach (var file in files)
@@ -369,7 +369,7 @@ namespace pdfconverter.Controls
                             if (File.Exists(file))
                             {
                                 var ext = Path.GetExtension(file)?.ToLowerInvariant();
-                                if (!string.IsNullOrWhiteSpace(ext) && hashSet.Contains(ext))
+                                if (!string.IsNullOrWhiteSpace(ext) && allowedExtSet.Contains(ext))
                                 {
                                     allowedFiles.Add(file);
                                 }
