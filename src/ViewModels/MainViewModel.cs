@@ -1388,10 +1388,16 @@ namespace pdfconverter.ViewModels
                 int successCount = 0;
                 int failCount = 0;
 
+                // The tasks read the type and its settings as they are now, since the user may
+                // switch type while the batch runs.
+                var isConvertToPDF = IsConvertToPDF();
+                var useOnlineMode = UseOnlineMode;
+                var formatEnum = GetOutputFormatEnum();
+
                 // 预计算每个文件的输出路径，使用 HashSet 跟踪已使用的名称以避免同批次文件重名覆盖
                 // 提前由主线程计算文件名，避免并发任务争抢 File.Exists 检查
                 Dictionary<ConvertFileItem, string> pdfOutputFiles = new Dictionary<ConvertFileItem, string>();
-                if (IsConvertToPDF())
+                if (isConvertToPDF)
                 {
                     HashSet<string> usedOutputFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var file in filesToConvert)
@@ -1401,12 +1407,6 @@ namespace pdfconverter.ViewModels
                             GetUniquePDFOutputFile(dir, file.OutputFileBaseName, usedOutputFiles);
                     }
                 }
-
-                // The tasks read the type and its settings as they are now, since the user may
-                // switch type while the batch runs.
-                var isConvertToPDF = IsConvertToPDF();
-                var useOnlineMode = UseOnlineMode;
-                var formatEnum = GetOutputFormatEnum();
 
                 // 创建所有转换任务（每个任务独立捕获异常）
                 List<Task> conversionTasks = new List<Task>();
